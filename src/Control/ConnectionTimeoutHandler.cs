@@ -37,7 +37,7 @@ namespace Control
         private GameObject activeLoadingPopup;
         private bool _suppressLoadingIndicator;
 
-        private const string BaseApiUrl = "https://api.therapy-service.example/api/";
+        public const string BaseApiUrl = "https://api.therapy-service.example/api/";
         private StringTable _stringTable;
 
         void Awake()

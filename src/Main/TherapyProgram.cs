@@ -1,0 +1,9 @@
+namespace Main
+{
+    public class TherapyProgram
+    {
+        public string id;
+        public string patientId;
+        public string name;
+    }
+}
