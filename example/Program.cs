@@ -1,8 +1,10 @@
 // The start: builds the scene, loads the institution and its patients through the handler, and
-// chooses the patient named on the command line.
+// chooses the patient named on the command line, then presses the report button and waits until
+// the report is written.
 // dotnet run --project example -- <baseApiUrl> <institutionId> "<patient name>"
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Control;
 using Diagnostic;
@@ -31,4 +33,15 @@ foreach (Main.Patient patient in patients ?? new List<Main.Patient>())
 
 LocationPointer.currentPatient = patients?.FirstOrDefault(patient => patient.nameSurname == args[2]);
 Console.WriteLine(LocationPointer.currentPatient == null ? $"No patient named {args[2]}." : $"Chosen patient: {LocationPointer.currentPatient.nameSurname}");
-return 0;
+if (LocationPointer.currentPatient == null)
+    return 1;
+
+DateTime pressed = DateTime.UtcNow.AddSeconds(-1);
+scene.reportGenerator.GenerateAndSaveReport();
+GameObject indicator = Scene.GetField<GameObject>(scene.reportGenerator, "loadingIndicator");
+EngineHost.RunUntil(() => !indicator.activeSelf, 300);
+string folder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+string written = Directory.GetFiles(folder == "" ? Application.persistentDataPath : folder, "*.pdf")
+    .FirstOrDefault(path => File.GetLastWriteTimeUtc(path) >= pressed);
+Console.WriteLine(written == null ? "No report was written." : $"Report written: {written}");
+return written == null ? 1 : 0;

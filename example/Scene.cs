@@ -2,7 +2,10 @@
 // by reflection on inactive objects, which are then activated so that Awake runs, as Unity's loader does.
 using System.Collections.Generic;
 using System.Reflection;
+using Assessments;
+using ChartUtil;
 using Control;
+using Main.Reporting;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -12,6 +15,8 @@ public class Scene
     public ConnectionTimeoutHandler handler;
     public DatabaseConnection databaseConnection;
     public Transform canvas;
+    public ChartCaptureManager chartCaptureManager;
+    public ReportGenerator reportGenerator;
 
     public static Scene Build(string baseApiUrl)
     {
@@ -31,6 +36,32 @@ public class Scene
         SetField(scene.handler, "discardSkipRetryPopupPrefab", scene.Make("DiscardSkipRetryPopup", typeof(NoConnectionPopup)));
         SetField(scene.handler, "loadingPopupPrefab", scene.Make("LoadingPopup", typeof(Text), typeof(LoadingTextController)));
         control.SetActive(true);
+
+        GameObject captureCanvas = scene.Make("ChartCaptureCanvas", typeof(RectTransform));
+        captureCanvas.GetComponent<RectTransform>().sizeDelta = new Vector2(1024, 768);
+        GameObject chart = scene.Make("Chart", typeof(Chart), typeof(ChartData), typeof(ChartOptions));
+        chart.transform.parent = captureCanvas.transform;
+        chart.SetActive(true);
+        GameObject captureCamera = scene.Make("ChartCaptureCamera", typeof(Camera));
+        captureCamera.GetComponent<Camera>().targetTexture = new RenderTexture(1024, 768, 24);
+        captureCamera.SetActive(true);
+        GameObject stabilometryGraph = scene.Make("StabilometryGraph", typeof(RectTransform), typeof(StabilometryGraph));
+        stabilometryGraph.GetComponent<RectTransform>().sizeDelta = new Vector2(600, 600);
+        GameObject limitsOfStabilityGraph = scene.Make("LimitsOfStabilityGraph", typeof(RectTransform), typeof(LimitsOfStabilityGraph));
+        limitsOfStabilityGraph.GetComponent<RectTransform>().sizeDelta = new Vector2(600, 600);
+
+        GameObject reporting = scene.Make("Reporting");
+        scene.chartCaptureManager = reporting.AddComponent<ChartCaptureManager>();
+        scene.chartCaptureManager.chartCaptureCanvasGO = captureCanvas;
+        scene.chartCaptureManager.ezChartForCapture = chart.GetComponent<Chart>();
+        scene.chartCaptureManager.chartCaptureCamera = captureCamera.GetComponent<Camera>();
+        scene.chartCaptureManager.chartRenderTexture = captureCamera.GetComponent<Camera>().targetTexture;
+        scene.chartCaptureManager.screenBlockerGO = scene.Make("ScreenBlocker");
+        SetField(scene.chartCaptureManager, "_stabilometryAnalysisImagesPrefab", stabilometryGraph);
+        SetField(scene.chartCaptureManager, "_limitsOfStabilityGraphPrefab", limitsOfStabilityGraph);
+        scene.reportGenerator = reporting.AddComponent<ReportGenerator>();
+        SetField(scene.reportGenerator, "loadingIndicator", scene.Make("ReportLoadingIndicator", typeof(Text), typeof(LoadingTextController)));
+        reporting.SetActive(true);
         return scene;
     }
 

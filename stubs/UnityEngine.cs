@@ -207,7 +207,7 @@ namespace UnityEngine
     {
         public static string dataPath => AppContext.BaseDirectory.TrimEnd('/');
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        public static string persistentDataPath => Directory.CreateDirectory(Path.Combine(dataPath, "PersistentData")).FullName;
     }
 
     public abstract class CustomYieldInstruction : IEnumerator

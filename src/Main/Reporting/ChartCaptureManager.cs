@@ -97,7 +97,7 @@ namespace Main.Reporting {
                     }
                     catch (JsonException error) { Debug.LogError(error); }
                     finally { therapyDataFetched = true; }
-                }, onDiscard, onFailure: delegate () {
+                }, onDiscard, onSkip: delegate () {
                     rawTherapySessionData = null;
                     therapyDataFetched = true;
                 }
@@ -188,7 +188,7 @@ namespace Main.Reporting {
                 finally {
                     apiCallComplete = true; 
                 }
-            }, onDiscard, onFailure: () => {
+            }, onDiscard, onSkip: () => {
                 rawDataPayload = null;
                 apiCallComplete = true;
             });
@@ -254,7 +254,7 @@ namespace Main.Reporting {
                 finally {
                     apiCallComplete = true;
                 }
-            }, onDiscard, onFailure: () => {
+            }, onDiscard, onSkip: () => {
                 dataPayload = null;
                 rawDataPayload = null;
                 apiCallComplete = true;

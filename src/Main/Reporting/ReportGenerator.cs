@@ -2,6 +2,7 @@ using UnityEngine;
 using System.IO;
 using System;
 using System.Collections;
+using Assessments;
 using Control;
 using Diagnostic;
 using QuestPDF.Fluent;

@@ -1,0 +1,14 @@
+namespace Assessments
+{
+    public enum AssessmentType
+    {
+        None,
+        Stabilometry,
+        LimitsOfStability,
+        mCTSIB,
+        Symmetry,
+        Stepping,
+        FiveTimesSitToStand,
+        ROMCOP
+    }
+}
