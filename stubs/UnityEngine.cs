@@ -31,7 +31,6 @@ namespace UnityEngine
                 clone.components.Add(copy);
             }
             clone.transform.children = new List<Transform>();
-            clone.transform.ClearParent();
             clone.transform.parent = parent;
             clone.SetActive(true);
             return clone;
@@ -79,7 +78,7 @@ namespace UnityEngine
             if (component is Transform replacement && components.Count > 0)
             {
                 replacement.parent = transform.parent;
-                transform.ClearParent();
+                transform.parent = null;
                 components[0] = replacement;
             }
             else components.Add(component);
@@ -136,8 +135,6 @@ namespace UnityEngine
                 value?.children.Add(this);
             }
         }
-
-        internal void ClearParent() => _parent = null;
     }
 
     public class RectTransform : Transform

@@ -80,7 +80,7 @@ namespace Main.Reporting {
         }
         
         /// <summary>
-        /// The wait ends only when the result or failure callback sets therapyDataFetched. A parse
+        /// The wait ends only when the result or skip callback sets therapyDataFetched. A parse
         /// error or a response with ok false leaves the data null. The payload is split into
         /// tab-separated records.
         /// </summary>
