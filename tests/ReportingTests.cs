@@ -84,6 +84,8 @@ public class ReportingTests
         manager.ConfigureAndDisplayChart(Element(AssessmentType.mCTSIB), AssessmentType.mCTSIB);
         Assert.Equal((0f, 1f, 0f, 0f), (options.yAxis.min, options.yAxis.max, options.xAxis.min, options.xAxis.max));
         Assert.False(options.xAxis.autoAxisValues);
+        manager.ConfigureAndDisplayChart(Element(AssessmentType.mCTSIB, "{\"score\":70}", "{\"score\":70}"), AssessmentType.mCTSIB);
+        Assert.True(options.xAxis.autoAxisValues);
 
         manager.ConfigureAndDisplayChart(Element(AssessmentType.mCTSIB, "{\"score\":70}", "{}", "{\"score\":80}"), AssessmentType.mCTSIB);
         Assert.True(options.yAxis.autoAxisValues && options.xAxis.autoAxisValues);

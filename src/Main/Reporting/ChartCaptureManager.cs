@@ -431,6 +431,7 @@ namespace Main.Reporting {
             else if (minValue == maxValue) {
                 // Flat line: pad the Y-axis range around the single value.
                 ezChartForCapture.chartOptions.yAxis.autoAxisValues = false;
+                ezChartForCapture.chartOptions.xAxis.autoAxisValues = true;
                 ezChartForCapture.chartOptions.yAxis.min = minValue - 0.1f;
                 ezChartForCapture.chartOptions.yAxis.max = maxValue + 0.1f;
                 ezChartForCapture.chartOptions.yAxis.enableLabel = true;
