@@ -93,7 +93,7 @@ namespace Control
             }
         }
 
-        private void ShowDSRPopup(Transform parent, Action onRetry, Action onDiscard, Action onSkip)
+        private void ShowDiscardSkipRetryPopup(Transform parent, Action onRetry, Action onDiscard, Action onSkip)
         {
             if (activePopup == null)
             {
@@ -421,8 +421,8 @@ namespace Control
             StartCoroutine(LocationPointer.databaseConnection.ListTherapySessionsCoroutine(patientId, parserCallback, () =>
             {
                 // onDiscard and onSkip take effect only if this failure opens the popup; see
-                // ShowDiscardRetryPopup.
-                ShowDSRPopup(parent, retryAction, onDiscard, onSkip);
+                // ShowDiscardSkipRetryPopup.
+                ShowDiscardSkipRetryPopup(parent, retryAction, onDiscard, onSkip);
             }, activeLoadingPopup));
         }
 
@@ -468,7 +468,7 @@ namespace Control
             }
             StartCoroutine(LocationPointer.databaseConnection.ListAssessmentSessionsCoroutine(patientId, parserCallback, () =>
             {
-                ShowDSRPopup(parent, retryAction, onDiscard, onSkip);
+                ShowDiscardSkipRetryPopup(parent, retryAction, onDiscard, onSkip);
             }, activeLoadingPopup));
         }
 
@@ -500,7 +500,7 @@ namespace Control
             }
             StartCoroutine(LocationPointer.databaseConnection.GetCompleteAssessmentSessionCoroutine(dataId, parserCallback, () =>
             {
-                ShowDSRPopup(parent, retryAction, onDiscard, onSkip);
+                ShowDiscardSkipRetryPopup(parent, retryAction, onDiscard, onSkip);
             }, activeLoadingPopup));
         }
 
